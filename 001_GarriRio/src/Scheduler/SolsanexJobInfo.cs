@@ -1,0 +1,8 @@
+namespace GarriRio.Scheduler;
+
+/// <summary>
+/// One job as SOLSANEX knows it — what the Jobs picker lists. Path and Name arrive together,
+/// along with the parameters the job declares.
+/// </summary>
+public sealed record SolsanexJobInfo(string Name, string Path,
+    IReadOnlyList<SolsanexJobParameterDef> Parameters);

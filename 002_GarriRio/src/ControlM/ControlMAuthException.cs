@@ -1,0 +1,8 @@
+namespace GarriRio.ControlM;
+
+public sealed class ControlMAuthException : Exception
+{
+    public ControlMAuthException(string message) : base(message)
+    {
+    }
+}

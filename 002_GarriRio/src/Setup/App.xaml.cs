@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace GarriRio.Setup;
+
+public partial class App : Application
+{
+}
