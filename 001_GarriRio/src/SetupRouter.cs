@@ -49,7 +49,7 @@ public static class SetupRouter
         string? token = CliSetup.AskRequired(io,
             "Pairing token (from the Integrations page in SOLSANEX Incident Management)",
             (string?)existingCloud?["PairingToken"],
-            masked: true);
+            mask: true);
         if (token is null) return CliSetup.Cancelled(io);
         // Trimmed after the prompt so pasted whitespace doesn't break the address lookup or the
         // later save.

@@ -49,6 +49,10 @@ public sealed class ConnectorAuthException : Exception
     /// Holds the HTTP status the cloud rejected with, 401 or 403, so callers can log which one.
     /// </summary>
     public int StatusCode { get; }
+
+    public ConnectorAuthException(int statusCode)
+        : base($"The cloud refused this Agent's pairing token (HTTP {statusCode}). Generate a new token and run setup again.")
+        => StatusCode = statusCode;
 }
 
 /// <summary>The agent's pairing token was created for a different Crew — it has

@@ -45,3 +45,61 @@ public sealed record GoAnywhereQueryResultDto
     /// </summary>
     [JsonPropertyName("total")] public int? Total { get; init; }
 }
+
+public sealed record GoAnywhereJobDto
+{
+    [JsonPropertyName("jobNumber")] public string JobNumber { get; init; } = "";
+    [JsonPropertyName("status")] public string Status { get; init; } = "";
+    [JsonPropertyName("project")] public string Project { get; init; } = "";
+    [JsonPropertyName("userName")] public string? UserName { get; init; }
+    [JsonPropertyName("endTime")] public string? EndTime { get; init; }
+    /// <summary>True once the job's detail (project path, message, overrides) has been read.</summary>
+    [JsonPropertyName("enriched")] public bool Enriched { get; init; }
+    [JsonPropertyName("projectPath")] public string? ProjectPath { get; init; }
+    [JsonPropertyName("message")] public string? Message { get; init; }
+    [JsonPropertyName("submittedBy")] public string? SubmittedBy { get; init; }
+    [JsonPropertyName("submittedFrom")] public string? SubmittedFrom { get; init; }
+    [JsonPropertyName("overrides")] public Dictionary<string, string>? Overrides { get; init; }
+}
+
+public sealed record GoAnywhereServicesDto
+{
+    [JsonPropertyName("ok")] public bool Ok { get; init; }
+    [JsonPropertyName("error")] public string? Error { get; init; }
+    [JsonPropertyName("items")] public List<GoAnywhereServiceDto> Items { get; init; } = new();
+}
+
+public sealed record GoAnywhereServiceDto
+{
+    [JsonPropertyName("service")] public string Service { get; init; } = "";
+    [JsonPropertyName("status")] public string Status { get; init; } = "";
+    [JsonPropertyName("activeSessions")] public int ActiveSessions { get; init; }
+}
+
+public sealed record GoAnywhereCertificatesDto
+{
+    [JsonPropertyName("ok")] public bool Ok { get; init; }
+    [JsonPropertyName("days")] public int Days { get; init; }
+    [JsonPropertyName("error")] public string? Error { get; init; }
+    /// <summary>Each certificate as the server's own columns.</summary>
+    [JsonPropertyName("items")] public List<Dictionary<string, string>> Items { get; init; } = new();
+}
+
+public sealed record GoAnywhereWatchedJobDto
+{
+    [JsonPropertyName("jobNumber")] public string JobNumber { get; init; } = "";
+    /// <summary>Null when GoAnywhere did not return the job.</summary>
+    [JsonPropertyName("status")] public string? Status { get; init; }
+    [JsonPropertyName("message")] public string? Message { get; init; }
+}
+
+public sealed record GoAnywhereProbeDto
+{
+    [JsonPropertyName("reachable")] public bool Reachable { get; init; }
+    [JsonPropertyName("authenticated")] public bool Authenticated { get; init; }
+    [JsonPropertyName("version")] public string? Version { get; init; }
+    [JsonPropertyName("product")] public string? Product { get; init; }
+    [JsonPropertyName("serverUtcOffset")] public string? ServerUtcOffset { get; init; }
+    [JsonPropertyName("detail")] public string? Detail { get; init; }
+    [JsonPropertyName("projectsFolderFound")] public bool ProjectsFolderFound { get; init; }
+}

@@ -164,7 +164,7 @@ public static class GoAnywhereCliSetup
         io.WriteLine("");
 
         var token = presetToken ?? CliSetup.AskRequired(io, "Pairing token (from Integrations -> GoAnywhere)",
-            (string?)cloud?["PairingToken"], secret: true);
+            (string?)cloud?["PairingToken"], mask: true);
         if (token is null) return CliSetup.Cancelled(io);
 
         string url;

@@ -151,7 +151,7 @@ public static class GrafanaCliSetup
 
         // A preset token skips the prompt entirely, including the saved value as default.
         var token = presetToken ?? CliSetup.AskRequired(io, "Pairing token (from Integrations -> Grafana)",
-            (string?)cloud?["PairingToken"], secret: true);
+            (string?)cloud?["PairingToken"], mask: true);
         if (token == null) return CliSetup.Cancelled(io);
 
         string? grafanaUrl;
@@ -160,7 +160,7 @@ public static class GrafanaCliSetup
         while (true)
         {
             grafanaUrl = CliSetup.AskRequired(io, "Grafana address (e.g. https://grafana.corp.local:3000)",
-                (string?)grafana?["BaseUrl"], secret: false);
+                (string?)grafana?["BaseUrl"], mask: false);
             if (grafanaUrl == null) return CliSetup.Cancelled(io);
             var problem = UrlProblem(grafanaUrl);
             if (problem == null) break;

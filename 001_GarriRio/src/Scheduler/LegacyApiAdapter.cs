@@ -469,9 +469,9 @@ public sealed class LegacyApiAdapter : ISolsanexClient, ISolsanexJobSubmitter, I
 
         // The Split call here cannot return null, because the same path already passed Split
         // further up.
-        var name = NullIfBlank(Str(template, "name")) ?? SolsanexSubmitRules.Split(path)!.Value.name;
+        var name = NullIfBlank(Str(template, "name")) ?? SolsanexSubmitRules.Split(path)!.Value.JobName;
         // A folder-qualified name is reduced to its last part.
-        var simple = name.Contains('\\') ? SolsanexSubmitRules.Split(name)?.name ?? name : name;
+        var simple = name.Contains('\\') ? SolsanexSubmitRules.Split(name)?.JobName ?? name : name;
         return (template, new SolsanexJobInfo(simple, path, parameters));
     }
 
@@ -488,7 +488,7 @@ public sealed class LegacyApiAdapter : ISolsanexClient, ISolsanexJobSubmitter, I
         var (template, info) = resolved.Value;
         // Validation runs before the template is touched, so a bad parameter value never reaches
         // the server.
-        if (SolsanexSubmitRules.Validate(info.Parameters, parameters, requireRecorded: true) is { } fault)
+        if (SolsanexSubmitRules.Validate(info.Parameters, parameters, definitionsAreComplete: true) is { } fault)
             return SolsanexSubmitResult.Fail(fault, Flavor);
 
         // Values are set on the job's own template, so every property SOLSANEX sent goes back unchanged.

@@ -6,3 +6,7 @@ namespace GarriRio.Scheduler;
 /// </summary>
 public sealed record SolsanexJobInfo(string Name, string Path,
     IReadOnlyList<SolsanexJobParameterDef> Parameters);
+
+/// <summary>One parameter a job declares, as its submit template lists it.</summary>
+public sealed record SolsanexJobParameterDef(string Name, string? DataType, bool Required, int? Length,
+    string? HelpText, string? DefaultValue, bool Hidden);

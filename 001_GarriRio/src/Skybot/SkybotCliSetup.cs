@@ -195,7 +195,7 @@ public static class SkybotCliSetup
 
         // The preset token skips the question entirely, including its stored default.
         var token = presetToken ?? CliSetup.AskRequired(io, "Pairing token (from Integrations -> Skybot Scheduler)",
-            (string?)cloud?["PairingToken"], secret: true);
+            (string?)cloud?["PairingToken"], mask: true);
         if (token is null) return CliSetup.Cancelled(io);
 
         string? skybotUrl;

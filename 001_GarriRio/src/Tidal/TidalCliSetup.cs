@@ -210,7 +210,7 @@ public static class TidalCliSetup
         // A preset token skips the question, so the existing pairing token is never shown as the
         // default then.
         var token = presetToken ?? CliSetup.AskRequired(io,
-            "Pairing token (from Integrations -> Tidal Automation)", (string?)cloud?["PairingToken"], secret: true);
+            "Pairing token (from Integrations -> Tidal Automation)", (string?)cloud?["PairingToken"], mask: true);
         if (token is null)
         {
             return CliSetup.Cancelled(io);

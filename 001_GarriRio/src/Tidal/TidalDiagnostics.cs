@@ -89,7 +89,7 @@ public static class TidalDiagnostics
             {
                 // Failures here are logged and the run goes on, so the inventory step still runs;
                 // cancellation is not caught and ends the run without a file.
-                failed = client.GetFailedRunsAsync(statuses, lastWinOnly: true, ct).GetAwaiter().GetResult();
+                failed = client.GetFailedRunsAsync(statuses, verify: true, ct).GetAwaiter().GetResult();
                 log.AppendLine($">> OK: {failed.Runs.Count} run(s) in a failure status, via \"{failed.QueryMode}\".");
                 foreach (var r in failed.Runs.Take(10))
                 {

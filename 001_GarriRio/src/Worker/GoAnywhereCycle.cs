@@ -60,7 +60,7 @@ public sealed class GoAnywhereCycle
                 Product = result.Product,
                 ServerUtcOffset = result.ServerUtcOffset,
                 Detail = result.Detail,
-                ProjectsFolderFound = GoAnywhereClient.ScanProjectsFolderExists(_projectsFolder).Found,
+                ProjectsFolderFound = GoAnywhereClient.ScanProjectsFolderExists(_projectsFolder).Exists,
             };
         }
 

@@ -1,4 +1,3 @@
-using GarriRio.Core.ControlM;
 
 namespace GarriRio.ControlM;
 

@@ -1,21 +1,6 @@
 namespace GarriRio.ControlM;
 
 /// <summary>
-/// Usage probe outcome. <see cref="Unknown"/> is the explicit "could not read"
-/// state.
-/// </summary>
-public enum ControlMUsageState
-{
-    Ok,
-    Overloaded,
-    LicenseExceeded,
-    /// <summary>
-    /// Unknown has no default meaning, because State is required and must always be set explicitly.
-    /// </summary>
-    Unknown,
-}
-
-/// <summary>
 /// Control-M usage probe result.
 /// </summary>
 public sealed record ControlMUsage

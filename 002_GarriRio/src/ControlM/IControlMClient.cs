@@ -1,4 +1,3 @@
-using GarriRio.Core.ControlM;
 
 namespace GarriRio.ControlM;
 
@@ -34,6 +33,32 @@ public sealed record ControlMProbeResult
     public bool UsageServiceAvailable { get; init; }
     public IReadOnlyList<ControlMServerInfo> Servers { get; init; } = Array.Empty<ControlMServerInfo>();
     public string? Detail { get; init; }
+
+    /// <summary>The first listed server's version, when the probe got that far.</summary>
+    public string? Version { get; init; }
+
+    public ControlMProbeResult() { }
+
+    /// <summary>Reads the flags off the probe's outcome: Connected is reachable and signed in,
+    /// AuthFailed and Failed reached the server, Unreachable did not.</summary>
+    public ControlMProbeResult(ControlMProbeOutcome outcome, string? version,
+        IReadOnlyList<ControlMServerInfo>? servers, string? detail)
+    {
+        Reachable = outcome != ControlMProbeOutcome.Unreachable;
+        Authenticated = outcome == ControlMProbeOutcome.Connected;
+        Version = version;
+        Servers = servers ?? Array.Empty<ControlMServerInfo>();
+        Detail = detail;
+    }
+}
+
+/// <summary>How far a connectivity probe got.</summary>
+public enum ControlMProbeOutcome
+{
+    Connected,
+    AuthFailed,
+    Unreachable,
+    Failed,
 }
 
 /// <summary>

@@ -676,6 +676,44 @@ public sealed class GoAnywhereClient : IGoAnywhereClient
         return certificates;
     }
 
+    /// <summary>
+    /// The deployed projects: the ones the job history (activity/jobs) names, newest run first,
+    /// then those only the on-disk scan finds, marked on-disk-only; at most <paramref name="maxPaths"/>.
+    /// A history GoAnywhere will not hand over (paywalled) leaves the list Truncated.
+    /// </summary>
+    public async Task<GoAnywhereInventory> GetInventoryAsync(int maxPaths, CancellationToken ct)
+    {
+        using var http = CreateClient();
+        using var resp = await http.GetAsync("activity/jobs", ct);
+        if (resp.StatusCode is HttpStatusCode.Unauthorized)
+            throw new GoAnywhereAuthException(AuthFailure(resp.StatusCode));
+        var history = resp.IsSuccessStatusCode
+            ? ParseJobs(await resp.Content.ReadAsStringAsync(ct))
+            : Array.Empty<GoAnywhereJob>();
+        var projects = history
+            .Where(j => !string.IsNullOrWhiteSpace(j.Project))
+            .OrderByDescending(j => j.JobNumber)
+            .DistinctBy(j => j.Project, StringComparer.OrdinalIgnoreCase)
+            .Select(j => new GoAnywhereProject
+            {
+                Path = j.Project, Name = j.Project[(j.Project.LastIndexOf('/') + 1)..],
+                LastStatus = j.Status, LastEndTime = j.EndTime,
+            })
+            .ToList();
+        var (paths, scanned) = ScanProjectsFolder(_cfg.ProjectsFolder);
+        var known = projects.Select(p => p.Path).ToHashSet(StringComparer.OrdinalIgnoreCase);
+        projects.AddRange(paths.Where(known.Add).Select(p => new GoAnywhereProject
+        {
+            Path = p, Name = p[(p.LastIndexOf('/') + 1)..], Source = "on-disk-only",
+        }));
+        return new GoAnywhereInventory
+        {
+            Projects = projects.Take(Math.Max(0, maxPaths)).ToList(),
+            Truncated = !resp.IsSuccessStatusCode || projects.Count > maxPaths,
+            DiskScanned = scanned,
+        };
+    }
+
     // ----- Project scanning -----
 
     /// <summary>

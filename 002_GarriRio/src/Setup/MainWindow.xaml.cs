@@ -3,11 +3,8 @@ using System.Windows;
 using System.Windows.Media;
 
 using GarriRio.Cloud;
-using GarriRio.Config;
-using GarriRio.Controlm;
 using GarriRio.GoAnywhere;
 using GarriRio.Grafana;
-using GarriRio.Solsanex;
 using GarriRio.Skybot;
 using GarriRio.Tidal;
 

@@ -161,3 +161,11 @@ public sealed record TidalFailedRuns
     /// </summary>
     public string QueryMode { get; init; } = "";
 }
+
+/// <summary>What the Agent falls back on when Tidal does not mark its statuses itself.</summary>
+internal static class Fallback
+{
+    /// <summary>The ids of the statuses that mean a run succeeded (Completed Normally).</summary>
+    public static IReadOnlyList<int> SucceededStatusIds(IReadOnlyDictionary<int, string> names) =>
+        names.Where(kv => TidalStatuses.Same(kv.Value, TidalStatuses.CompletedNormally)).Select(kv => kv.Key).ToList();
+}

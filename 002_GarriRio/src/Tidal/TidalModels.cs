@@ -20,6 +20,15 @@ public sealed record TidalProbeResult
 
     /// <summary>Short human-readable explanation of the reading.</summary>
     public string Detail { get; init; }
+
+    /// <summary>A probe that signed in (<paramref name="ok"/>) and read the job-run status names, or did not.</summary>
+    public TidalProbeResult(bool ok, IReadOnlyDictionary<int, string>? statusNames, string detail)
+    {
+        Reachable = ok;
+        Authenticated = ok;
+        StatusCount = statusNames?.Count ?? 0;
+        Detail = detail;
+    }
 }
 
 /// <summary>Outcome of an action exercised against the master.</summary>
