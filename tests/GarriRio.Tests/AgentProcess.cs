@@ -5,6 +5,11 @@ namespace GarriRio.Tests;
 /// <summary>Runs the built Agent as a user runs it: `dotnet GarriRio.dll …`, with standard input.</summary>
 internal static class AgentProcess
 {
+    /// <summary>The Agent in its own build output (tests/GarriRio.Tests/bin/CONFIG/net10.0 → 001_GarriRio/src/bin/CONFIG/net10.0),
+    /// so it runs with its own dependencies rather than the test project's.</summary>
+    public static readonly string AgentDll = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory,
+        "../../../../../001_GarriRio/src/bin", new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name, "net10.0/GarriRio.dll"));
+
     public static (int Exit, string Out, string Err) Run(string? stdin, params string[] args)
     {
         var psi = new ProcessStartInfo("dotnet")
@@ -13,7 +18,7 @@ internal static class AgentProcess
             RedirectStandardOutput = true,
             RedirectStandardError = true,
         };
-        psi.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "GarriRio.dll"));
+        psi.ArgumentList.Add(AgentDll);
         foreach (var a in args) psi.ArgumentList.Add(a);
         using var p = Process.Start(psi)!;
         if (stdin is not null) p.StandardInput.Write(stdin);
