@@ -10,7 +10,8 @@ var standIns = new (string Name, WebApplication App)[]
     ("Tidal Client Manager", TidalStandIn.Create("http://127.0.0.1:5103")),
     ("Skybot Scheduler", SkybotStandIn.Create("http://127.0.0.1:5104")),
     ("Grafana", GrafanaStandIn.Create("http://127.0.0.1:5105")),
-    ("SOLSANEX Scheduler", SolsanexStandIn.Create("http://127.0.0.1:5106")),
+    ("SOLSANEX Scheduler (legacy API)", SolsanexStandIn.Create("http://127.0.0.1:5106")),
+    ("SOLSANEX Scheduler (new keyed API)", SolsanexKeyedStandIn.Create("http://127.0.0.1:5107")),
 };
 foreach (var (name, app) in standIns)
 {
