@@ -103,7 +103,7 @@ public static class TidalStandIn
                 // The request is an Atom entry around one element named Object.method.
                 call = XDocument.Parse(body).Root!.Elements().First(e => e.Name.LocalName.Contains('.'));
             }
-            catch (Exception ex) when (ex is System.Xml.XmlException or InvalidOperationException or NullReferenceException)
+            catch (Exception ex) when (ex is System.Xml.XmlException or InvalidOperationException)
             {
                 return Failure("Malformed request entry.");
             }
