@@ -14,15 +14,15 @@ public class TidalDiagnoseTests
         var path = Path.Combine(Path.GetTempPath(), $"garririo-diag-{Guid.NewGuid():N}.txt");
         try
         {
-            var (exit, output, err) = AgentProcess.RunWith(new Dictionary<string, string>
+            using var run = new AgentRun(AgentProcess.AgentDll, null, new Dictionary<string, string>
             {
                 ["Connector__Tidal__BaseUrl"] = url,
                 ["Connector__Tidal__Username"] = "garririo",
                 ["Connector__Tidal__Password"] = "tidal-pass",
                 ["Connector__Tidal__Token"] = "",
-            }, null, "tidal-diagnose", "--out", path);
+            }, "tidal-diagnose", "--out", path);
 
-            Assert.True(exit == 0, output + err);
+            Assert.True(run.WaitForExit() == 0, run.Output);
             var transcript = File.ReadAllText(path);
             Assert.Contains($"-> GET {url}/api/tes-6.5/JobRunStatus.getList", transcript);
             Assert.Contains("8 job status names read", transcript);

@@ -61,7 +61,7 @@ public class TidalMonitoringTests
             watchRuns = new[] { "5004" },
         })).EnsureSuccessStatusCode();
 
-        using var agent = AgentProcess.Start(new Dictionary<string, string>
+        using var agent = new AgentRun(AgentProcess.AgentDll, null, new Dictionary<string, string>
         {
             ["Connector__Cloud__BaseUrl"] = cloud.Urls.First(),
             ["Connector__Cloud__PairingToken"] = "tok-tidal",
