@@ -261,7 +261,7 @@ public sealed class TidalClient : ITidalClient
         summary += $"; {ok} recognised as a success (so a Failed Job Only filter can exclude them)";
         if (ok == 0)
             summary += " — none recognised, so that filter will show failures too";
-        return new TidalProbeResult(true, names, summary);
+        return new TidalProbeResult(true, names, summary) { ApiPath = baseUrl };
     }
 
     private async Task<Dictionary<int, string>> LoadStatusNamesAsync(bool force, CancellationToken ct)
