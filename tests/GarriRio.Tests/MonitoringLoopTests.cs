@@ -93,7 +93,7 @@ public class MonitoringLoopTests
 
     /// <summary>Turns the product's monitoring on at the cloud stand-in, starts the Agent's service host with
     /// <paramref name="env"/>, and waits (at most 60 s) for the first report to reach the cloud.</summary>
-    private static async Task<JsonNode> FirstReportAsync(WebApplication cloud, string product, JsonObject config, Dictionary<string, string> env)
+    internal static async Task<JsonNode> FirstReportAsync(WebApplication cloud, string product, JsonObject config, Dictionary<string, string> env)
     {
         var cloudUrl = await cloud.ListenAsync();
         using var http = new HttpClient { BaseAddress = new Uri(cloudUrl) };

@@ -1,4 +1,3 @@
-using System.Net.Http.Json;
 using System.Text.Json.Nodes;
 using GarriRio.Stubs;
 
@@ -50,32 +49,20 @@ public class TidalMonitoringTests
     {
         await using var cloud = CloudStandIn.Create("http://127.0.0.1:0");
         await using var tidal = TidalStandIn.Create("http://127.0.0.1:0");
-        await cloud.StartAsync();
-        await tidal.StartAsync();
-        using var http = new HttpClient { BaseAddress = new Uri(cloud.Urls.First()) };
-        (await http.PutAsJsonAsync("/stub/tidal/config", new
+        var config = new JsonObject
         {
-            enabled = true,
-            intervalSeconds = 30,
-            statuses = new[] { "Completed Abnormally", "Error Occurred" },
-            watchRuns = new[] { "5004" },
-        })).EnsureSuccessStatusCode();
-
-        using var agent = new AgentRun(AgentProcess.AgentDll, null, new Dictionary<string, string>
+            ["enabled"] = true,
+            ["intervalSeconds"] = 30,
+            ["statuses"] = new JsonArray("Completed Abnormally", "Error Occurred"),
+            ["watchRuns"] = new JsonArray("5004"),
+        };
+        return await MonitoringLoopTests.FirstReportAsync(cloud, "tidal", config, new()
         {
-            ["Connector__Cloud__BaseUrl"] = cloud.Urls.First(),
             ["Connector__Cloud__PairingToken"] = "tok-tidal",
-            ["Connector__Tidal__BaseUrl"] = tidal.Urls.First(),
+            ["Connector__Tidal__BaseUrl"] = await tidal.ListenAsync(),
             ["Connector__Tidal__Username"] = user,
             ["Connector__Tidal__Password"] = password,
             ["Connector__Tidal__Token"] = "",
         });
-        for (var waited = 0; waited < 60_000; waited += 250)
-        {
-            var reports = await http.GetFromJsonAsync<JsonArray>("/stub/reports/tidal");
-            if (reports is [{ } first, ..]) return first;
-            await Task.Delay(250);
-        }
-        throw new TimeoutException("No Tidal report reached the cloud within 60 s. The Agent wrote:\n" + agent.Output);
     }
 }
