@@ -6,6 +6,7 @@ using GarriRio.GoAnywhere;
 using GarriRio.Grafana;
 using GarriRio.Health;
 using GarriRio.Scheduler;
+using GarriRio.Scripts;
 using GarriRio.Skybot;
 using GarriRio.Tidal;
 using GarriRio.Worker;
@@ -66,15 +67,20 @@ builder.Services.AddSingleton<LegacyApiAdapter>();
 builder.Services.AddSingleton<NullSolsanexClient>();
 builder.Services.AddSingleton<SolsanexPowerShellTreeReader>();
 builder.Services.AddSingleton<SolsanexTreeScanner>();
+builder.Services.AddSingleton<ISolsanexClientProvider, SolsanexClientProvider>();
+builder.Services.AddSingleton<IScriptRunner, ScriptRunner>();
 builder.Services.AddSingleton<WatchConfigCache>();
 if (OperatingSystem.IsWindows())
     builder.Services.AddSingleton<IServiceHealthSource, LocalScmSource>();
 else
     builder.Services.AddSingleton<IServiceHealthSource, UnsupportedServiceHealthSource>();
 
+builder.Services.AddHostedService<ConnectorWorker>();
 builder.Services.AddHostedService<ControlMWorker>();
 builder.Services.AddHostedService<GoAnywhereWorker>();
 builder.Services.AddHostedService<TidalWorker>();
+if (OperatingSystem.IsWindows())
+    builder.Services.AddHostedService<ServiceWatchWorker>();
 
 await builder.Build().RunAsync();
 return 0;
