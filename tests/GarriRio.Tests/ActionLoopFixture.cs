@@ -14,17 +14,16 @@ public abstract class ActionLoopFixture : IAsyncLifetime
 {
     private readonly List<WebApplication> _standIns = [];
     private HttpClient _cloud = null!;
-    private RunningAgent? _agent;
+    private AgentRun? _agent;
 
     /// <summary>The Connector__… settings that point the Agent at this class's stand-ins.</summary>
     protected abstract Task<Dictionary<string, string>> SettingsAsync();
 
     /// <summary>Starts a stand-in on a free loopback port and returns its address.</summary>
-    protected async Task<string> StartAsync(WebApplication app)
+    protected Task<string> StartAsync(WebApplication app)
     {
         _standIns.Add(app);
-        await app.StartAsync();
-        return app.Urls.First();
+        return app.ListenAsync();
     }
 
     public async Task InitializeAsync()
@@ -36,7 +35,7 @@ public abstract class ActionLoopFixture : IAsyncLifetime
         env["Connector__Cloud__PairingToken"] = "tok-solsanex";
         env["Connector__Poll__IntervalSeconds"] = "1";
         env["Logging__LogLevel__System.Net.Http"] = "Warning";
-        _agent = AgentProcess.Start(env);
+        _agent = new AgentRun(AgentProcess.AgentDll, null, env);
     }
 
     /// <summary>Queues one action and waits for the Agent's report on it.</summary>
