@@ -121,6 +121,22 @@ public class LocalActionTests(LocalActionsFixture agent) : IClassFixture<LocalAc
     }
 }
 
+public class UnpairedAgentTests
+{
+    [Fact]
+    public async Task Without_a_pairing_token_the_Agent_says_how_to_pair()
+    {
+        using var agent = new AgentRun(AgentProcess.AgentDll, null, new Dictionary<string, string>
+        {
+            ["Connector__Cloud__BaseUrl"] = "http://127.0.0.1:9", ["Connector__Cloud__PairingToken"] = "",
+        });
+        for (var i = 0; i < 300 && !agent.Output.Contains("Run `GarriRio setup`"); i++) await Task.Delay(200);
+
+        Assert.Contains("is not paired with SOLSANEX Incident Management (Connector:Cloud:PairingToken is empty)", agent.Output);
+        Assert.Contains("Run `GarriRio setup` with a pairing token", agent.Output);
+    }
+}
+
 public class ScriptRunnerTests
 {
     [Fact]
