@@ -63,6 +63,7 @@ builder.Services.AddSingleton<IGrafanaClient, GrafanaClient>();
 
 builder.Services.AddSingleton<WorkflowBookmarkResumer>();
 builder.Services.AddSingleton<LegacyApiAdapter>();
+builder.Services.AddSingleton<KeyedApiAdapter>();
 builder.Services.AddSingleton<NullSolsanexClient>();
 builder.Services.AddSingleton<SolsanexPowerShellTreeReader>();
 builder.Services.AddSingleton<SolsanexTreeScanner>();
