@@ -58,7 +58,8 @@ public class LocalActionTests(LocalActionsFixture agent) : IClassFixture<LocalAc
         Assert.False((bool)r["success"]!, r.ToJsonString());
         Assert.Equal("3", (string?)r["newStatus"]);
         Assert.Equal(3, (int)r["script"]!["exitCode"]!);
-        Assert.Equal("args: one two|x\nproblem\n", (string?)r["script"]!["output"]);
+        // Standard output and error arrive on two pipes, so their order is the system's.
+        Assert.Equal(["args: one two|x", "problem"], ((string)r["script"]!["output"]!).Split('\n', StringSplitOptions.RemoveEmptyEntries).Order());
     }
 
     [Fact]
