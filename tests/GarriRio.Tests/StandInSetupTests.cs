@@ -75,6 +75,37 @@ public class StandInSetupTests
         finally { Directory.Delete(agent, true); }
     }
 
+    [Theory]
+    [InlineData("goanywhere", "tok-goanywhere\n{url}\npassword\ngaadmin\nga-secret\nn\n", "GoAnywhere", "GoAnywhere check OK: GoAnywhere MFT 7.9.2, signed in and able to read jobs.")]
+    [InlineData("skybot", "tok-skybot\n{url}/automate-schedule\nsbt_garririo_9f2c41\nn\n", "Skybot", "Skybot check OK: Connected to Skybot Scheduler 5.3.1; the API token works.")]
+    [InlineData("tidal", "tok-tidal\n{url}\ntoken\ntidal-token-garririo\nn\n", "Tidal", "Tidal check OK: signed in through {url}/api/tes-6.5/, 8 job status names read.")]
+    [InlineData("grafana", "tok-grafana\n{url}\nglsa_garririo_editor_7Qx2\nn\n", "Grafana", "Grafana check OK: Connected. This token can add annotations")]
+    public async Task Interactive_product_setup_checks_the_answers_and_saves_them_beside_the_Agent(string product, string answers, string section, string says)
+    {
+        await using var server = product switch
+        {
+            "goanywhere" => GoAnywhereStandIn.Create(AnyPort),
+            "skybot" => SkybotStandIn.Create(AnyPort),
+            "tidal" => TidalStandIn.Create(AnyPort),
+            _ => GrafanaStandIn.Create(AnyPort),
+        };
+        var url = await server.ListenAsync();
+        var lines = answers.Replace("{url}", url).Split('\n'); // token, product address, …
+        var agent = await InstalledAgentAsync("http://127.0.0.1:5100");
+        try
+        {
+            using var run = new AgentRun(Path.Combine(agent, "GarriRio.dll"), string.Join('\n', lines), null, "setup", product);
+
+            Assert.True(run.WaitForExit() == 0, run.Output);
+            Assert.Contains(says.Replace("{url}", url), run.Output);
+            var connector = JsonNode.Parse(File.ReadAllText(Path.Combine(agent, "appsettings.Production.json")))!["Connector"]!;
+            Assert.Equal(lines[0], (string?)connector["Cloud"]!["PairingToken"]);
+            Assert.Equal("http://127.0.0.1:5100", (string?)connector["Cloud"]!["BaseUrl"]); // kept
+            Assert.Equal(lines[1], (string?)connector[section]!["BaseUrl"]);
+        }
+        finally { Directory.Delete(agent, true); }
+    }
+
     /// <summary>A copy of the Agent's folder, as installed on a server whose settings file already names
     /// the cloud (interactive setup writes beside the Agent and reads the cloud address from there).</summary>
     private static async Task<string> InstalledAgentAsync(string cloudUrl)
