@@ -9,7 +9,7 @@ namespace GarriRio.Tests;
 internal sealed class AgentRun : IDisposable
 {
     private readonly Process _process;
-    private readonly StringBuilder _output = new();
+    private readonly StringBuilder _output = new(), _stdout = new(), _stderr = new();
 
     public AgentRun(string agentDll, string? stdin, IReadOnlyDictionary<string, string>? env, params string[] args)
     {
@@ -23,8 +23,8 @@ internal sealed class AgentRun : IDisposable
         foreach (var a in args) psi.ArgumentList.Add(a);
         foreach (var (k, v) in env ?? new Dictionary<string, string>()) psi.Environment[k] = v;
         _process = Process.Start(psi)!;
-        _process.OutputDataReceived += (_, e) => { lock (_output) _output.AppendLine(e.Data); };
-        _process.ErrorDataReceived += (_, e) => { lock (_output) _output.AppendLine(e.Data); };
+        _process.OutputDataReceived += (_, e) => { lock (_output) { _output.AppendLine(e.Data); _stdout.AppendLine(e.Data); } };
+        _process.ErrorDataReceived += (_, e) => { lock (_output) { _output.AppendLine(e.Data); _stderr.AppendLine(e.Data); } };
         _process.BeginOutputReadLine();
         _process.BeginErrorReadLine();
         if (stdin is not null) _process.StandardInput.Write(stdin);
@@ -33,6 +33,10 @@ internal sealed class AgentRun : IDisposable
 
     /// <summary>Standard output and standard error so far, interleaved.</summary>
     public string Output { get { lock (_output) return _output.ToString(); } }
+
+    public string StandardOutput { get { lock (_output) return _stdout.ToString(); } }
+
+    public string StandardError { get { lock (_output) return _stderr.ToString(); } }
 
     public int WaitForExit()
     {
