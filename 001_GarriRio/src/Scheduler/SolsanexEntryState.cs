@@ -1,3 +1,5 @@
+using GarriRio.Scripts;
+
 namespace GarriRio.Scheduler;
 
 /// <summary>
@@ -24,6 +26,5 @@ public static class SolsanexEntryRules
     public const int MaxLogChars = 256 * 1024;
 
     /// <summary>The end of a log, marked with "…" when the start was cut.</summary>
-    public static string Tail(string text) =>
-        text.Length <= MaxLogChars ? text : "…" + text[^MaxLogChars..];
+    public static string Tail(string text) => ScriptRules.Tail(text, MaxLogChars);
 }

@@ -241,7 +241,7 @@ public sealed class ConnectorWorker(
         var context = await client.GetContextAsync(entryId, ct);
         if (context is null)
         {
-            return Failure(action, client.Flavor == SolsanexApiFlavor.None
+            return SolsanexSubmitActionHandler.Failure(action, client.Flavor == SolsanexApiFlavor.None
                 ? "This Agent has no SOLSANEX connection (it is set up for Windows service monitoring only), so it cannot read SOLSANEX entries."
                 : $"SOLSANEX has no entry {entryId}, or the connector's SOLSANEX identity cannot see it.", client.Flavor);
         }
@@ -276,12 +276,12 @@ public sealed class ConnectorWorker(
     private static async Task<ActionResultReport> ExecuteAsync(PendingAction action, ISolsanexClient client, CancellationToken ct)
     {
         if (!TryParse<SolsanexVerb>(action.Verb, out var verb))
-            return Failure(action, $"Unsupported SOLSANEX action '{action.Verb}'.", client.Flavor);
+            return SolsanexSubmitActionHandler.Failure(action, $"Unsupported SOLSANEX action '{action.Verb}'.", client.Flavor);
 
         var rawScope = action.Params.GetValueOrDefault("scope");
         var scope = SolsanexTargetScope.Job;
         if (!string.IsNullOrWhiteSpace(rawScope) && !TryParse(rawScope, out scope))
-            return Failure(action, $"'{rawScope}' is not a SOLSANEX scope (job, sequence or workflow).", client.Flavor);
+            return SolsanexSubmitActionHandler.Failure(action, $"'{rawScope}' is not a SOLSANEX scope (job, sequence or workflow).", client.Flavor);
 
         var result = await client.ExecuteAsync(verb, scope, action.TargetId ?? "", action.Params, ct);
         return new ActionResultReport
@@ -353,12 +353,11 @@ public sealed class ConnectorWorker(
 
     private static string Adapter(SolsanexApiFlavor f) => f.ToString().ToLowerInvariant();
 
-    private static ActionResultReport Failure(PendingAction action, string detail, SolsanexApiFlavor? flavor = null) => new()
+    private static ActionResultReport Failure(PendingAction action, string detail) => new()
     {
         ActionId = action.ActionId,
         Success = false,
         Detail = detail,
-        Adapter = flavor is null ? null : Adapter(flavor.Value),
         CompletedAtUtc = DateTimeOffset.UtcNow,
     };
 
