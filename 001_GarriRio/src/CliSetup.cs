@@ -532,14 +532,14 @@ public static class CliSetup
                 UseShellExecute = false,
             };
             using var p = Process.Start(psi)!;
-            // stderr is read to the end before waiting, so a chatty systemctl cannot block on a
-            // full pipe. If systemctl is still running after the 30 s wait, reading ExitCode
+            // stderr is read while waiting, so a chatty systemctl cannot block on a full pipe and
+            // the wait still ends after 30 s. If systemctl is still running then, reading ExitCode
             // throws and the catch below reports it.
-            var err = p.StandardError.ReadToEnd();
+            var err = p.StandardError.ReadToEndAsync();
             p.WaitForExit(30000);
             return p.ExitCode == 0
                 ? (true, "Restarted the garririo service. Logs: journalctl -u garririo -f")
-                : (false, "Could not restart the service (" + err.Trim() + "). Run: sudo systemctl restart garririo");
+                : (false, "Could not restart the service (" + err.Result.Trim() + "). Run: sudo systemctl restart garririo");
         }
         catch (Exception ex)
         {

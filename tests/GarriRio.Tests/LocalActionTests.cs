@@ -101,10 +101,12 @@ public class LocalActionTests(LocalActionsFixture agent) : IClassFixture<LocalAc
         Assert.Contains("not available on this operating system", (string?)row["detail"]);
     }
 
-    [Fact]
-    public async Task An_unknown_kind_gets_a_failure_naming_it()
+    [Theory]
+    [InlineData("RebootTheMainframe")]
+    [InlineData("99")]
+    public async Task An_unknown_kind_gets_a_failure_naming_it(string kind)
     {
-        var r = await agent.RunAsync("RebootTheMainframe");
+        var r = await agent.RunAsync(kind);
 
         Assert.False((bool)r["success"]!);
         Assert.Contains("does not know the action kind 'Unknown'", (string?)r["detail"]);

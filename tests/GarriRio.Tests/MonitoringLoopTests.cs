@@ -1,6 +1,9 @@
 using System.Net.Http.Json;
 using System.Text.Json.Nodes;
+using GarriRio.Cloud;
+using GarriRio.GoAnywhere;
 using GarriRio.Stubs;
+using GarriRio.Worker;
 using Microsoft.AspNetCore.Builder;
 
 namespace GarriRio.Tests;
@@ -89,6 +92,23 @@ public class MonitoringLoopTests
             Assert.Empty(jobs);
             Assert.False((bool)report["services"]!["ok"]!);
         }
+    }
+
+    [Fact]
+    public async Task A_GoAnywhere_job_whose_detail_cannot_be_read_is_reported_unenriched_and_the_report_still_goes_out()
+    {
+        var client = Answering.Create<IGoAnywhereClient>(method => method switch
+        {
+            "GetUnresolvedJobsAsync" => Task.FromResult(new GoAnywhereUnresolvedJobs { Jobs = [new GoAnywhereJob { JobNumber = 4195 }] }),
+            "GetJobDetailAsync" => Task.FromException<GoAnywhereJobDetail>(new IOException("The connection was reset.")),
+            _ => Task.FromResult<IReadOnlyList<GoAnywhereService>>([new GoAnywhereService("HTTPS", "Started", 0)]),
+        });
+
+        var report = await new GoAnywhereCycle(client, null).RunAsync(new GoAnywhereMonitorConfig(), false, false, DateTimeOffset.UtcNow, default);
+
+        Assert.True(report.Query.Ok);
+        Assert.False(Assert.Single(report.Jobs).Enriched);
+        Assert.True(report.Services!.Ok);
     }
 
     /// <summary>Turns the product's monitoring on at the cloud stand-in, starts the Agent's service host with

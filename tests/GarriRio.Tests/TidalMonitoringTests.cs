@@ -1,5 +1,12 @@
+using System.Reflection;
 using System.Text.Json.Nodes;
+using GarriRio.Cloud;
+using GarriRio.Configuration;
 using GarriRio.Stubs;
+using GarriRio.Tidal;
+using GarriRio.Worker;
+using Microsoft.Extensions.Logging.Abstractions;
+using Microsoft.Extensions.Options;
 
 namespace GarriRio.Tests;
 
@@ -43,6 +50,38 @@ public class TidalMonitoringTests
         Assert.Empty(report["runs"]!.AsArray());
     }
 
+    [Fact]
+    public async Task A_verified_query_leaves_the_status_filter_first_for_the_next_pass()
+    {
+        await using var tidal = TidalStandIn.Create("http://127.0.0.1:0");
+        var config = new ConnectorConfig { Tidal = new() { BaseUrl = await tidal.ListenAsync(), Username = "garririo", Password = "tidal-pass" } };
+        var client = new TidalClient(new Skybot.SkybotCliSetup.SingleClientFactory(false), Options.Create(config),
+            NullLogger<TidalClient>.Instance);
+        string[] statuses = ["Completed Abnormally", "Error Occurred"];
+
+        // A pass with a probe verifies the filter against the production-date window; the next pass does not.
+        Assert.Equal("status-filter", (await client.GetFailedRunsAsync(statuses, true, default)).QueryMode);
+        Assert.Equal("status-filter", (await client.GetFailedRunsAsync(statuses, false, default)).QueryMode);
+    }
+
+    [Fact]
+    public async Task A_run_whose_diagnosis_throws_is_reported_undiagnosed_and_the_report_still_goes_out()
+    {
+        var client = Answering.Create<ITidalClient>(method => method switch
+        {
+            "GetFailedRunsAsync" => Task.FromResult(new TidalFailedRuns { Runs = [new TidalJobRun { Id = 7001, StatusName = "Error Occurred" }] }),
+            "GetRunDetailAsync" => Task.FromException<TidalRunDetail?>(new IOException("The connection was reset.")),
+            _ => Task.FromResult<TidalJobRun?>(new TidalJobRun { Id = 7002, StatusName = "Active" }),
+        });
+
+        var report = await new TidalCycle(client).RunAsync(
+            new TidalMonitorConfig { Statuses = ["Error Occurred"], WatchRuns = ["7002"] }, false, DateTimeOffset.UtcNow, default);
+
+        Assert.True(report.Query.Ok);
+        Assert.False(Assert.Single(report.Runs).Enriched);
+        Assert.Equal("7002", Assert.Single(report.Watched).RunId);
+    }
+
     /// <summary>Enables Tidal monitoring in the cloud, starts the Agent's service host against both
     /// stand-ins, and returns the first Tidal report the cloud receives.</summary>
     private static async Task<JsonNode> FirstReportAsync(string user, string password)
@@ -65,4 +104,19 @@ public class TidalMonitoringTests
             ["Connector__Tidal__Token"] = "",
         });
     }
+}
+
+/// <summary>A product client for a cycle's error paths: each call answers what <c>answer</c> gives for its method name.</summary>
+public class Answering : DispatchProxy
+{
+    private Func<string, object?> _answer = _ => null;
+
+    public static T Create<T>(Func<string, object?> answer) where T : class
+    {
+        var client = DispatchProxy.Create<T, Answering>();
+        ((Answering)(object)client)._answer = answer;
+        return client;
+    }
+
+    protected override object? Invoke(MethodInfo? method, object?[]? args) => _answer(method!.Name);
 }

@@ -29,8 +29,8 @@ public sealed class TolerantPendingActionKindConverter : JsonConverter<PendingAc
 
         var text = reader.GetString();
         // Matching ignores case, so "jamssubmit" reads as SolsanexSubmit. A numeric string such as "9"
-        // also parses, and a digit string naming no member passes through as that raw value.
-        if (!Enum.TryParse<PendingActionKind>(text, true, out var kind))
+        // also parses, and a digit string naming no member becomes Unknown, as a number does.
+        if (!Enum.TryParse<PendingActionKind>(text, true, out var kind) || !Enum.IsDefined(kind))
             return PendingActionKind.Unknown;
         return kind;
     }

@@ -54,7 +54,7 @@ public sealed class KeyedApiAdapter : ISolsanexClient, ISolsanexJobSubmitter, IS
             if (!b.EndsWith(stray, StringComparison.OrdinalIgnoreCase)) continue;
             var cut = b[..^stray.Length];
             // Nothing is cut off a bare host or the end of the scheme, which would leave no address.
-            if (cut.Length > 0 && !cut.EndsWith("//", StringComparison.Ordinal)) b = cut;
+            if (cut.Length > 0 && !cut.EndsWith('/')) b = cut;
             break;
         }
         return b;

@@ -253,9 +253,10 @@ public sealed class LegacyApiAdapter : ISolsanexClient, ISolsanexJobSubmitter, I
         catch (Exception ex)
         {
             _log.LogWarning(ex, "Could not resolve method {MethodId}.", methodId);
+            // A failed fetch is not cached, so a passing fault does not make that method count as a
+            // non-container for the rest of the process: the next walk asks again.
+            return null;
         }
-        // A failed fetch is also cached as null, so a passing fault makes that method count as a
-        // non-container for the rest of the process.
         _methodScope[methodId] = scope;
         return scope;
     }

@@ -116,6 +116,12 @@ public sealed class SolsanexPowerShellTreeReader(
             throw new InvalidOperationException(
                 $"Listing SOLSANEX folders and jobs through PowerShell took longer than {Timeout.TotalMinutes:0} minutes.");
         }
+        catch (OperationCanceledException)
+        {
+            // The caller cancelled: the PowerShell tree is stopped as well, then the cancellation goes on.
+            try { p.Kill(entireProcessTree: true); } catch { }
+            throw;
+        }
     }
 
     private static string? FirstLine(string? s)

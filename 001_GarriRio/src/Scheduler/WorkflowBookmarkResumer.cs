@@ -47,6 +47,9 @@ public sealed class WorkflowBookmarkResumer(IOptions<ConnectorConfig> cfg, ILogg
         try
         {
             using var p = Process.Start(psi)!;
+            // A cancelled resume stops the child too, so it cannot send the reply after the failure
+            // is reported.
+            using var kill = ct.Register(() => { try { p.Kill(entireProcessTree: true); } catch { } });
             // Both streams are read before waiting so that a full pipe buffer cannot block the
             // child and leave WaitForExitAsync hanging.
             var stdoutTask = p.StandardOutput.ReadToEndAsync(ct);

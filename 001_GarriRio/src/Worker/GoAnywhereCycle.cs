@@ -100,9 +100,15 @@ public sealed class GoAnywhereCycle
                     continue;
                 }
                 enrichedThisCycle++;
-                // A failure here is not caught, so it ends the whole pass rather than marking one
-                // job. Jobs fetched earlier in this loop stay in the cache.
-                _detail[job.JobNumber] = await _client.GetJobDetailAsync(job.JobNumber, ct);
+                // A job whose detail cannot be read stays unenriched and is asked again next pass;
+                // it must not sink the report.
+                try
+                {
+                    _detail[job.JobNumber] = await _client.GetJobDetailAsync(job.JobNumber, ct);
+                }
+                catch (Exception e) when (e is not OperationCanceledException)
+                {
+                }
             }
 
             // Jobs with no detail yet, whether over budget or not fetched, still appear with

@@ -41,13 +41,13 @@ internal static class SolsanexSubmitActionHandler
         if (job is null)
             return Failure(action, $"There is no SOLSANEX job at {SolsanexSubmitRules.NormalizePath(jobPath!)}, or the connector's SOLSANEX identity cannot see it.", flavor);
 
-        // The Detail count includes hidden parameters, while the list below leaves them out, so it
-        // can read 3 while listing 2.
+        // The Detail counts the parameters the list below holds: the hidden ones are left out of both.
+        var shown = job.Parameters.Count(p => !p.Hidden);
         return new ActionResultReport
         {
             ActionId = action.ActionId,
             Success = true,
-            Detail = $"Found {job.Name} with {job.Parameters.Count} parameter{(job.Parameters.Count == 1 ? "" : "s")}.",
+            Detail = $"Found {job.Name} with {shown} parameter{(shown == 1 ? "" : "s")}.",
             Adapter = Adapter(flavor),
             CompletedAtUtc = DateTimeOffset.UtcNow,
             Job = new SolsanexJobDto

@@ -92,8 +92,10 @@ public sealed class TidalCycle
                 if (_detail.ContainsKey(key) || enriched >= MaxEnrichPerCycle) continue;
                 enriched++;
                 // A rerun changes the occurrence count, so the same run id is diagnosed again
-                // after each rerun.
-                _detail[key] = await _client.GetRunDetailAsync(run.Id, ct);
+                // after each rerun. A diagnosis that fails leaves the run undiagnosed, to be tried
+                // again next pass; the report still goes out.
+                try { _detail[key] = await _client.GetRunDetailAsync(run.Id, ct); }
+                catch (Exception e) when (e is not OperationCanceledException) { }
             }
 
             // Runs left undiagnosed by the cap are still reported, with Enriched false.

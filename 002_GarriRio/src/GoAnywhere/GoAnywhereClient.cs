@@ -169,7 +169,7 @@ public sealed class GoAnywhereClient : IGoAnywhereClient
         {
             return new GoAnywhereProbeResult
             {
-                Detail = $"GoAnywhere did not answer within {_cfg.TimeoutSeconds} seconds at {_cfg.BaseUrl}.",
+                Detail = $"GoAnywhere did not answer within {Math.Clamp(_cfg.TimeoutSeconds, 5, 120)} seconds at {_cfg.BaseUrl}.",
             };
         }
         catch (HttpRequestException ex)
@@ -391,12 +391,12 @@ public sealed class GoAnywhereClient : IGoAnywhereClient
             // The whole body is buffered, since there is no tail endpoint. bytes.Length is the
             // full size before truncation.
             var bytes = await resp.Content.ReadAsByteArrayAsync(ct);
-            // At most the last 500 lines and 256 KB are kept. The message names 500 lines even
-            // when the byte limit was the one that cut.
+            // At most the last 500 lines and 256 KB are kept. The message counts the lines kept,
+            // fewer than 500 when the byte limit was the one that cut.
             var (text, truncated) = SkybotClient.Tail(SkybotClient.DecodeLog(bytes), 500, 256 * 1024);
             return new SkybotLogResult(true, text,
                 truncated
-                    ? $"Last {500} lines of a {bytes.Length:N0}-byte log."
+                    ? $"Last {text.Split('\n').Length} lines of a {bytes.Length:N0}-byte log."
                     : "Complete log.",
                 bytes.Length,
                 truncated);
@@ -404,7 +404,7 @@ public sealed class GoAnywhereClient : IGoAnywhereClient
         catch (TaskCanceledException) when (!ct.IsCancellationRequested)
         {
             return new SkybotLogResult(false, null,
-                $"GoAnywhere did not return the log within {_cfg.TimeoutSeconds} seconds.");
+                $"GoAnywhere did not return the log within {Math.Clamp(_cfg.TimeoutSeconds, 5, 120)} seconds.");
         }
         catch (HttpRequestException ex)
         {
@@ -438,7 +438,7 @@ public sealed class GoAnywhereClient : IGoAnywhereClient
         }
         catch (TaskCanceledException) when (!ct.IsCancellationRequested)
         {
-            return Rejected(verb, $"GoAnywhere did not answer within {_cfg.TimeoutSeconds} seconds.");
+            return Rejected(verb, $"GoAnywhere did not answer within {Math.Clamp(_cfg.TimeoutSeconds, 5, 120)} seconds.");
         }
         catch (HttpRequestException ex)
         {

@@ -84,7 +84,7 @@ public static partial class GoAnywhereLogHeader
         // Trailing slashes are dropped first, so "/Oracle/Export.prj/" yields "Export.prj"; a path
         // with no slash is returned unchanged.
         var slash = path.TrimEnd('/').LastIndexOf('/');
-        return slash < 0 ? path : path[(slash + 1)..];
+        return slash < 0 ? path : path.TrimEnd('/')[(slash + 1)..];
     }
 
     /// <summary>A parsed log preamble.</summary>

@@ -115,7 +115,7 @@ public sealed class GrafanaClient : IGrafanaClient
         }
         catch (TaskCanceledException) when (!ct.IsCancellationRequested)
         {
-            return new GrafanaCallResult(false, $"Grafana at {Base} did not answer within {_cfg.TimeoutSeconds}s.",
+            return new GrafanaCallResult(false, $"Grafana at {Base} did not answer within {Math.Max(5, _cfg.TimeoutSeconds)}s.",
                 null, null);
         }
         catch (HttpRequestException ex)

@@ -248,8 +248,9 @@ public static class ConnectionTester
                 string cut = b[..^stray.Length];
 
                 // Refuse to strip it off a bare host (https://solsanex) or off the
-                // end of the scheme (https:// + ""), which would leave nothing.
-                if (cut.Length > 0 && !cut.EndsWith("//", StringComparison.Ordinal))
+                // end of the scheme (https:// + ""), which would leave nothing: both
+                // leave the cut ending in a slash.
+                if (cut.Length > 0 && !cut.EndsWith('/'))
                 {
                     b = cut;
                 }

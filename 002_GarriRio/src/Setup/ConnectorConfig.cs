@@ -231,14 +231,17 @@ public static class ConnectorConfigStore
                 ["BaseUrl"] = s.ControlMBaseUrl,
                 ["AllowSelfSignedCertificate"] = s.ControlMAllowSelfSigned,
             };
-            // A token takes precedence; when one is set, the user name and password are left out
-            // of the file.
+            // A token takes precedence; when one is set, the user name and password are written
+            // empty, and otherwise the token, so a stale value is cleared.
             if (!string.IsNullOrWhiteSpace(s.ControlMApiToken))
             {
                 controlm["ApiToken"] = s.ControlMApiToken;
+                controlm["Username"] = "";
+                controlm["Password"] = "";
             }
             else
             {
+                controlm["ApiToken"] = "";
                 controlm["Username"] = s.ControlMUsername;
                 controlm["Password"] = s.ControlMPassword;
             }
@@ -296,14 +299,46 @@ public static class ConnectorConfigStore
             };
         }
 
-        // Keep every section the wizard does not own.
+        // Keep every section the wizard does not own, and every key it does not write.
         foreach (var (name, value) in PreservedSections(path))
             node["Connector"]![name] = value;
+        KeepUnwrittenKeys(node.AsObject(), path);
 
-        // Overwrites the file in place; the permission change follows only after the write.
-        File.WriteAllText(path, node.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
-        // Runs after every write so a newly created file is also restricted.
+        // The file is restricted before the secrets go into it, so a newly created one is never
+        // readable with inherited permissions; a restriction that fails stops the save.
+        if (!File.Exists(path)) File.WriteAllText(path, "{}");
         TightenAcl(path);
+        // Overwrites the file in place, which keeps the permissions just set.
+        File.WriteAllText(path, node.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
+    }
+
+    /// <summary>
+    /// The file's top-level keys besides Connector, and the keys of the written sections that the
+    /// wizard does not write, carried into <paramref name="root"/>. Names match ignoring case.
+    /// </summary>
+    private static void KeepUnwrittenKeys(JsonObject root, string path)
+    {
+        JsonObject? old = null;
+        try
+        {
+            if (File.Exists(path))
+                old = JsonNode.Parse(File.ReadAllText(path)) as JsonObject;
+        }
+        catch { }
+        if (old == null) return;
+        var connector = root["Connector"]!.AsObject();
+        foreach (var (name, value) in old)
+        {
+            if (!name.Equals("Connector", StringComparison.OrdinalIgnoreCase))
+                root[name] = value?.DeepClone();
+            else if (value is JsonObject oldConnector)
+                foreach (var (section, keys) in oldConnector)
+                    if (connector.FirstOrDefault(p => p.Key.Equals(section, StringComparison.OrdinalIgnoreCase)).Value
+                            is JsonObject written && keys is JsonObject oldKeys)
+                        foreach (var (key, keyValue) in oldKeys)
+                            if (!written.Any(p => p.Key.Equals(key, StringComparison.OrdinalIgnoreCase)))
+                                written[key] = keyValue?.DeepClone();
+        }
     }
 
     /// <summary>Connector.* sections other than Cloud / Solsanex / ControlM / Skybot / GoAnywhere / Tidal / Grafana.</summary>
@@ -326,7 +361,8 @@ public static class ConnectorConfigStore
                 yield return (name, value.DeepClone());
     }
 
-    /// <summary>Restrict the file to SYSTEM + Administrators — it holds passwords, tokens and the pairing token.</summary>
+    /// <summary>Restrict the file to SYSTEM + Administrators — it holds passwords, tokens and the pairing token.
+    /// Throws when that fails, so no secret is written into a file others can read.</summary>
     private static void TightenAcl(string path)
     {
         try
@@ -341,13 +377,17 @@ public static class ConnectorConfigStore
             // keep access.
             psi.ArgumentList.Add("/inheritance:r");
             psi.ArgumentList.Add("/grant:r");
-            psi.ArgumentList.Add("SYSTEM:F");
-            psi.ArgumentList.Add("Administrators:F");
+            // Well-known SIDs, since the account names differ by the Windows language.
+            psi.ArgumentList.Add("*S-1-5-18:F");
+            psi.ArgumentList.Add("*S-1-5-32-544:F");
             using var p = Process.Start(psi);
-            // Waits at most 5 seconds; the exit code is not checked and any failure is ignored, so
-            // saving never fails on this step.
-            p?.WaitForExit(5000);
+            // Waits at most 5 seconds; a tool that did not finish, or failed, fails the save.
+            if (p == null || !p.WaitForExit(5000) || p.ExitCode != 0)
+                throw new IOException($"icacls exited with code {(p?.HasExited == true ? p.ExitCode : -1)}.");
         }
-        catch { /* best effort */ }
+        catch (Exception ex)
+        {
+            throw new IOException($"Could not restrict {path} to SYSTEM and Administrators: {ex.Message}", ex);
+        }
     }
 }

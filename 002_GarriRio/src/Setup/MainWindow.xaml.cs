@@ -409,7 +409,7 @@ public partial class MainWindow : Window
 
         if (WindowsOnlyHint is not null)
         {
-            WindowsOnlyHint.Visibility = windowsOnly && !controlM && !skybot && !tidal && !grafana
+            WindowsOnlyHint.Visibility = windowsOnly && !controlM && !skybot && !goAnywhere && !tidal && !grafana
                 ? Visibility.Visible
                 : Visibility.Collapsed;
         }
@@ -494,6 +494,11 @@ public partial class MainWindow : Window
 
             // The status is green only when both the cloud leg and the local leg succeed.
             SetStatus($"Cloud: {cloud.Message}\n{label}: {local.Message}", cloud.Ok && local.Ok ? Ok : Bad);
+        }
+        catch (Exception ex)
+        {
+            // As in Save: a check that throws (a malformed URL, say) ends up in the status line.
+            SetStatus($"Failed: {ex.Message}", Bad);
         }
         finally
         {

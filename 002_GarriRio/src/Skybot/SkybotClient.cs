@@ -121,7 +121,7 @@ public sealed class SkybotClient : ISkybotClient
         }
         catch (TaskCanceledException) when (!ct.IsCancellationRequested)
         {
-            return new SkybotActionResult(false, $"Skybot did not answer within {_cfg.TimeoutSeconds} seconds.", null);
+            return new SkybotActionResult(false, $"Skybot did not answer within {Math.Clamp(_cfg.TimeoutSeconds, 5, 120)} seconds.", null);
         }
         catch (HttpRequestException ex)
         {
@@ -232,12 +232,12 @@ public sealed class SkybotClient : ISkybotClient
             string text = DecodeLog(bytes);
             (string tail, bool cut) = Tail(text, LogTailLines, LogMaxChars);
             return new SkybotLogResult(true, tail,
-                cut ? $"Last {LogTailLines} lines of a {bytes.Length:N0}-byte log." : "Complete log.",
+                cut ? $"Last {tail.Split('\n').Length} lines of a {bytes.Length:N0}-byte log." : "Complete log.",
                 bytes.Length, cut);
         }
         catch (TaskCanceledException) when (!ct.IsCancellationRequested)
         {
-            return new SkybotLogResult(false, null, $"Skybot did not return the log within {_cfg.TimeoutSeconds} seconds.", 0, false);
+            return new SkybotLogResult(false, null, $"Skybot did not return the log within {Math.Clamp(_cfg.TimeoutSeconds, 5, 120)} seconds.", 0, false);
         }
         catch (HttpRequestException ex)
         {
@@ -351,7 +351,7 @@ public sealed class SkybotClient : ISkybotClient
         }
         catch (TaskCanceledException) when (!ct.IsCancellationRequested)
         {
-            return new SkybotTestResult(false, $"Skybot did not answer within {_cfg.TimeoutSeconds} seconds at {_cfg.BaseUrl}.", null);
+            return new SkybotTestResult(false, $"Skybot did not answer within {Math.Clamp(_cfg.TimeoutSeconds, 5, 120)} seconds at {_cfg.BaseUrl}.", null);
         }
         catch (HttpRequestException ex)
         {

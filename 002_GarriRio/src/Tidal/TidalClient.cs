@@ -242,7 +242,7 @@ public sealed class TidalClient : ITidalClient
         }
         catch (OperationCanceledException) when (!ct.IsCancellationRequested)
         {
-            return new TidalProbeResult(false, null, $"Tidal did not answer within {_cfg.TimeoutSeconds} seconds.");
+            return new TidalProbeResult(false, null, $"Tidal did not answer within {Math.Clamp(_cfg.TimeoutSeconds, 5, 120)} seconds.");
         }
         catch (HttpRequestException ex)
         {
@@ -327,6 +327,8 @@ public sealed class TidalClient : ITidalClient
             // If it has runs the filter dropped, the filter is wrong: drop it, and say so once.
             int prudent = steps.FindIndex(x => x.Mode.StartsWith("production-date", StringComparison.Ordinal));
             TidalFailedRuns prudentRuns = (await RunLadderAsync(steps, prudent, names, wanted, ct)).Result;
+            // The cross-check's own step is not where the next call starts: the filter stays first.
+            _runQueryMode = steps[mode].Mode;
 
             HashSet<long> seen = result.Runs.Select(r => r.Id).ToHashSet();
             // Only runs missing from the filtered answer count against it; extra runs in the
@@ -602,7 +604,7 @@ public sealed class TidalClient : ITidalClient
             return new TidalLogResult(
                 true,
                 shown,
-                truncated ? $"Last {LogTailLines} lines of {text.Length:N0} characters of output." : "Complete output.",
+                truncated ? $"Last {shown.Split('\n').Length} lines of {text.Length:N0} characters of output." : "Complete output.",
                 text.Length,
                 truncated
             );
@@ -613,7 +615,7 @@ public sealed class TidalClient : ITidalClient
         }
         catch (TaskCanceledException) when (!ct.IsCancellationRequested)
         {
-            return new TidalLogResult(false, null, $"Tidal did not return the output within {_cfg.TimeoutSeconds} seconds.", 0, false);
+            return new TidalLogResult(false, null, $"Tidal did not return the output within {Math.Clamp(_cfg.TimeoutSeconds, 5, 120)} seconds.", 0, false);
         }
         catch (Exception ex) when (ex is HttpRequestException or TidalApiException or XmlException)
         {
@@ -711,7 +713,7 @@ public sealed class TidalClient : ITidalClient
         }
         catch (TaskCanceledException) when (!ct.IsCancellationRequested)
         {
-            return Rejected(verb, $"Tidal did not answer within {_cfg.TimeoutSeconds} seconds.");
+            return Rejected(verb, $"Tidal did not answer within {Math.Clamp(_cfg.TimeoutSeconds, 5, 120)} seconds.");
         }
         catch (HttpRequestException ex)
         {
