@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Reflection;
 using System.Text;
 using Microsoft.AspNetCore.Builder;
 
@@ -60,4 +61,19 @@ internal static class StandInStart
         await app.StartAsync();
         return app.Urls.First();
     }
+}
+
+/// <summary>A product client for a cycle's error paths: each call answers what <c>answer</c> gives for its method name.</summary>
+public class Answering : DispatchProxy
+{
+    private Func<string, object?> _answer = _ => null;
+
+    public static T Create<T>(Func<string, object?> answer) where T : class
+    {
+        var client = DispatchProxy.Create<T, Answering>();
+        ((Answering)(object)client)._answer = answer;
+        return client;
+    }
+
+    protected override object? Invoke(MethodInfo? method, object?[]? args) => _answer(method!.Name);
 }

@@ -1,4 +1,3 @@
-using System.Reflection;
 using System.Text.Json.Nodes;
 using GarriRio.Cloud;
 using GarriRio.Configuration;
@@ -104,19 +103,4 @@ public class TidalMonitoringTests
             ["Connector__Tidal__Token"] = "",
         });
     }
-}
-
-/// <summary>A product client for a cycle's error paths: each call answers what <c>answer</c> gives for its method name.</summary>
-public class Answering : DispatchProxy
-{
-    private Func<string, object?> _answer = _ => null;
-
-    public static T Create<T>(Func<string, object?> answer) where T : class
-    {
-        var client = DispatchProxy.Create<T, Answering>();
-        ((Answering)(object)client)._answer = answer;
-        return client;
-    }
-
-    protected override object? Invoke(MethodInfo? method, object?[]? args) => _answer(method!.Name);
 }

@@ -60,13 +60,16 @@ public sealed class GoAnywhereClient : IGoAnywhereClient
             : trimmed + ApiPath + "/";
     }
 
+    /// <summary>The timeout every request gets, and that the timeout messages quote: the setting held between 5 and 120 seconds.</summary>
+    private int TimeoutSeconds => Math.Clamp(_cfg.TimeoutSeconds, 5, 120);
+
     private HttpClient CreateClient()
     {
         var http = _httpFactory.CreateClient(HttpClientName);
         http.BaseAddress = new Uri(ApiBase(_cfg.BaseUrl));
         // The timeout is held between 5 and 120 seconds whatever is configured: 0 becomes 5 and
-        // 600 becomes 120. The timeout messages quote the configured value, not this clamped one.
-        http.Timeout = TimeSpan.FromSeconds(Math.Clamp(_cfg.TimeoutSeconds, 5, 120));
+        // 600 becomes 120. The timeout messages quote this clamped value too.
+        http.Timeout = TimeSpan.FromSeconds(TimeoutSeconds);
         // An API key wins whenever one is set, and the user name and password are then ignored.
         // Without one, the user name and password are sent as Basic "user:password" in UTF-8 and
         // Base64.
@@ -169,7 +172,7 @@ public sealed class GoAnywhereClient : IGoAnywhereClient
         {
             return new GoAnywhereProbeResult
             {
-                Detail = $"GoAnywhere did not answer within {Math.Clamp(_cfg.TimeoutSeconds, 5, 120)} seconds at {_cfg.BaseUrl}.",
+                Detail = $"GoAnywhere did not answer within {TimeoutSeconds} seconds at {_cfg.BaseUrl}.",
             };
         }
         catch (HttpRequestException ex)
@@ -404,7 +407,7 @@ public sealed class GoAnywhereClient : IGoAnywhereClient
         catch (TaskCanceledException) when (!ct.IsCancellationRequested)
         {
             return new SkybotLogResult(false, null,
-                $"GoAnywhere did not return the log within {Math.Clamp(_cfg.TimeoutSeconds, 5, 120)} seconds.");
+                $"GoAnywhere did not return the log within {TimeoutSeconds} seconds.");
         }
         catch (HttpRequestException ex)
         {
@@ -438,7 +441,7 @@ public sealed class GoAnywhereClient : IGoAnywhereClient
         }
         catch (TaskCanceledException) when (!ct.IsCancellationRequested)
         {
-            return Rejected(verb, $"GoAnywhere did not answer within {Math.Clamp(_cfg.TimeoutSeconds, 5, 120)} seconds.");
+            return Rejected(verb, $"GoAnywhere did not answer within {TimeoutSeconds} seconds.");
         }
         catch (HttpRequestException ex)
         {

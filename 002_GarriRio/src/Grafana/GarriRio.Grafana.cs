@@ -52,12 +52,15 @@ public sealed class GrafanaClient : IGrafanaClient
     /// </summary>
     private string Base => _cfg.BaseUrl.TrimEnd('/');
 
+    /// <summary>The timeout every request gets, and that the timeout message quotes.</summary>
+    private int TimeoutSeconds => Math.Max(5, _cfg.TimeoutSeconds);
+
     private HttpClient Client()
     {
         var c = _httpFactory.CreateClient(HttpClientName);
         // The floor of 5 seconds means a zero or negative TimeoutSeconds in the setup still yields
         // a usable timeout.
-        c.Timeout = TimeSpan.FromSeconds(Math.Max(5, _cfg.TimeoutSeconds));
+        c.Timeout = TimeSpan.FromSeconds(TimeoutSeconds);
         return c;
     }
 
@@ -115,7 +118,7 @@ public sealed class GrafanaClient : IGrafanaClient
         }
         catch (TaskCanceledException) when (!ct.IsCancellationRequested)
         {
-            return new GrafanaCallResult(false, $"Grafana at {Base} did not answer within {Math.Max(5, _cfg.TimeoutSeconds)}s.",
+            return new GrafanaCallResult(false, $"Grafana at {Base} did not answer within {TimeoutSeconds}s.",
                 null, null);
         }
         catch (HttpRequestException ex)

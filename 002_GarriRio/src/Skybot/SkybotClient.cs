@@ -43,6 +43,9 @@ public sealed class SkybotClient : ISkybotClient
 
     public bool IsConfigured => !string.IsNullOrWhiteSpace(_cfg.BaseUrl) && !string.IsNullOrWhiteSpace(_cfg.ApiToken);
 
+    /// <summary>The timeout every request gets, and that the timeout messages quote: the setting held between 5 and 120 seconds.</summary>
+    private int TimeoutSeconds => Math.Clamp(_cfg.TimeoutSeconds, 5, 120);
+
     private HttpClient CreateClient()
     {
         HttpClient http = _httpFactory.CreateClient(HttpClientName);
@@ -51,8 +54,8 @@ public sealed class SkybotClient : ISkybotClient
         // Skybot is served under.
         http.BaseAddress = new Uri(_cfg.BaseUrl.Trim().TrimEnd('/') + "/");
         // The configured timeout is held between 5 and 120 seconds, so 0 becomes 5 and 600 becomes
-        // 120; the timeout messages still quote the unclamped setting.
-        http.Timeout = TimeSpan.FromSeconds(Math.Clamp(_cfg.TimeoutSeconds, 5, 120));
+        // 120; the timeout messages quote the same held value.
+        http.Timeout = TimeSpan.FromSeconds(TimeoutSeconds);
         // The token rides on every request as a bearer header rather than a session cookie.
         http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", _cfg.ApiToken.Trim());
         // Accept asks for JSON even on the Web Services calls, whose answers are parsed as XML
@@ -121,7 +124,7 @@ public sealed class SkybotClient : ISkybotClient
         }
         catch (TaskCanceledException) when (!ct.IsCancellationRequested)
         {
-            return new SkybotActionResult(false, $"Skybot did not answer within {Math.Clamp(_cfg.TimeoutSeconds, 5, 120)} seconds.", null);
+            return new SkybotActionResult(false, $"Skybot did not answer within {TimeoutSeconds} seconds.", null);
         }
         catch (HttpRequestException ex)
         {
@@ -237,7 +240,7 @@ public sealed class SkybotClient : ISkybotClient
         }
         catch (TaskCanceledException) when (!ct.IsCancellationRequested)
         {
-            return new SkybotLogResult(false, null, $"Skybot did not return the log within {Math.Clamp(_cfg.TimeoutSeconds, 5, 120)} seconds.", 0, false);
+            return new SkybotLogResult(false, null, $"Skybot did not return the log within {TimeoutSeconds} seconds.", 0, false);
         }
         catch (HttpRequestException ex)
         {
@@ -351,7 +354,7 @@ public sealed class SkybotClient : ISkybotClient
         }
         catch (TaskCanceledException) when (!ct.IsCancellationRequested)
         {
-            return new SkybotTestResult(false, $"Skybot did not answer within {Math.Clamp(_cfg.TimeoutSeconds, 5, 120)} seconds at {_cfg.BaseUrl}.", null);
+            return new SkybotTestResult(false, $"Skybot did not answer within {TimeoutSeconds} seconds at {_cfg.BaseUrl}.", null);
         }
         catch (HttpRequestException ex)
         {

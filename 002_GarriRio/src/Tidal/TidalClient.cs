@@ -82,11 +82,14 @@ public sealed class TidalClient : ITidalClient
         return (m.Groups["root"].Value, m.Groups["plugin"].Value);
     }
 
+    /// <summary>The timeout every request gets, and that the timeout messages quote: the setting held between 5 and 120 seconds.</summary>
+    private int TimeoutSeconds => Math.Clamp(_cfg.TimeoutSeconds, 5, 120);
+
     private HttpClient CreateClient()
     {
         HttpClient http = _httpFactory.CreateClient(HttpClientName);
         // The configured timeout is held between 5 and 120 seconds; 0 becomes 5, 600 becomes 120.
-        http.Timeout = TimeSpan.FromSeconds(Math.Clamp(_cfg.TimeoutSeconds, 5, 120));
+        http.Timeout = TimeSpan.FromSeconds(TimeoutSeconds);
         // A token, when present, wins over a user name and password.
         http.DefaultRequestHeaders.Authorization = !string.IsNullOrWhiteSpace(_cfg.Token)
             ? new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", _cfg.Token.Trim())
@@ -242,7 +245,7 @@ public sealed class TidalClient : ITidalClient
         }
         catch (OperationCanceledException) when (!ct.IsCancellationRequested)
         {
-            return new TidalProbeResult(false, null, $"Tidal did not answer within {Math.Clamp(_cfg.TimeoutSeconds, 5, 120)} seconds.");
+            return new TidalProbeResult(false, null, $"Tidal did not answer within {TimeoutSeconds} seconds.");
         }
         catch (HttpRequestException ex)
         {
@@ -615,7 +618,7 @@ public sealed class TidalClient : ITidalClient
         }
         catch (TaskCanceledException) when (!ct.IsCancellationRequested)
         {
-            return new TidalLogResult(false, null, $"Tidal did not return the output within {Math.Clamp(_cfg.TimeoutSeconds, 5, 120)} seconds.", 0, false);
+            return new TidalLogResult(false, null, $"Tidal did not return the output within {TimeoutSeconds} seconds.", 0, false);
         }
         catch (Exception ex) when (ex is HttpRequestException or TidalApiException or XmlException)
         {
@@ -713,7 +716,7 @@ public sealed class TidalClient : ITidalClient
         }
         catch (TaskCanceledException) when (!ct.IsCancellationRequested)
         {
-            return Rejected(verb, $"Tidal did not answer within {Math.Clamp(_cfg.TimeoutSeconds, 5, 120)} seconds.");
+            return Rejected(verb, $"Tidal did not answer within {TimeoutSeconds} seconds.");
         }
         catch (HttpRequestException ex)
         {
